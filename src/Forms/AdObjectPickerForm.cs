@@ -230,7 +230,7 @@ namespace PIVPN.WindowsManager.Forms
             return v?.ToString() ?? string.Empty;
         }
 
-        private static string EscapeLdap(string value)
+        internal static string EscapeLdap(string value)
         {
             if (value == null) return string.Empty;
             // The backslash must be escaped first, or the escapes added below would be escaped

@@ -267,7 +267,7 @@ namespace PIVPN.WindowsManager.Forms
             switch (opts.IdentityMode)
             {
                 case ExportIdentityMode.LocalUser:
-                    profile.Identity = IdentityType.Local;
+                    profile.Identity = IdentityType.LocalUser;
                     profile.OwnerUserOrGroup = $"LocalUser:{opts.LocalUser}";
                     break;
 

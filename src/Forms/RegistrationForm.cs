@@ -439,7 +439,7 @@ namespace PIVPN.WindowsManager.Forms
             Close();
         }
 
-        private string NormalizeBindUser(string rawUser, string baseDn)
+        internal static string NormalizeBindUser(string rawUser, string baseDn)
         {
             // If it already contains @ or \ we leave it as is
             var user = (rawUser ?? "").Trim();
