@@ -51,17 +51,21 @@ namespace PIVPN.WindowsManager.Tests
         /// <summary>
         /// Answers the next form of type T that opens (a modal dialog) from inside its own loop.
         /// </summary>
-        public static void WhenShown<T>(Action<T> answer) where T : Form
+        public static void WhenShown<T>(Action<T> answer, Func<T, bool> match = null) where T : Form
         {
             var timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)));
                 if (form == null) return;
                 timer.Dispose();
                 answer(form);
             };
             timer.Start();
         }
+
+        /// <summary>Closes the next message box.</summary>
+        public static void DismissMessageBox() =>
+            WhenShown<Form>(f => f.Close(), f => f.GetType().Name == "MessageBoxForm");
     }
 }
