@@ -2,9 +2,9 @@
 # Active Directory stand-in: Debian's Samba AD DC, provisioned as EXAMPLE.LOCAL and serving LDAP
 # on loopback only. Users: alice (member of VPNUsers), bob (not a member), and vpn000..vpn519 so
 # that a directory query spans more than one 500-entry page.
-# Usage: bash stubs/ad/start.sh   (state in $PIVPN_AD_DIR, default /tmp/pivpn-ad)
+# Usage: bash stubs/ad/start.sh   (state in /tmp/pivpn-ad)
 set -euo pipefail
-DIR=${PIVPN_AD_DIR:-/tmp/pivpn-ad}
+DIR=/tmp/pivpn-ad
 ADMINPASS='Adm1n!Pass2026'
 USERPASS='Passw0rd!2026'
 

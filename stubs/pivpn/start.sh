@@ -2,10 +2,10 @@
 # PiVPN server stand-in: Debian's sshd on 127.0.0.1 with its own config and ed25519 host key, a
 # user "pi" (password and an authorized RSA key), client .ovpn files in ~pi/ovpns (carol revoked)
 # and the stand-in command pivpn-certs on its PATH. Writes DIR/known_hosts for strict checking.
-# Usage: bash stubs/pivpn/start.sh   (state in $PIVPN_SSH_DIR, default /tmp/pivpn-ssh; port 2222)
+# Usage: bash stubs/pivpn/start.sh   (state in /tmp/pivpn-ssh; port 2222)
 set -euo pipefail
 HERE=$(cd "$(dirname "$0")" && pwd)
-DIR=${PIVPN_SSH_DIR:-/tmp/pivpn-ssh}
+DIR=/tmp/pivpn-ssh
 PORT=2222
 USER_NAME=pi
 PASSWORD='Raspb3rry!2026'
