@@ -296,8 +296,16 @@ namespace System.DirectoryServices.Protocols
 
         public void Dispose()
         {
-            if (_conn != null && _conn.Connected)
-                _conn.Disconnect();
+            try
+            {
+                if (_conn != null && _conn.Connected)
+                    _conn.Disconnect();
+            }
+            catch (Exception)
+            {
+                // Novell's reader thread can tear the socket down while Disconnect runs, which then
+                // throws; the connection is closed either way, and Dispose must not throw.
+            }
             _conn = null;
         }
     }
