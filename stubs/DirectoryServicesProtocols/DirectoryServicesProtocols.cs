@@ -228,9 +228,7 @@ namespace System.DirectoryServices.Protocols
                     conn.Connect(_identifier.Host, _identifier.PortNumber);
                     _conn = conn;
                 }
-                if (AuthType == AuthType.Anonymous)
-                    user = null;
-                _conn.Bind(SessionOptions.ProtocolVersion, user, user == null ? null : newCredential.Password);
+                _conn.Bind(SessionOptions.ProtocolVersion, user, newCredential?.Password);
             }
             catch (Nov.LdapException ex)
             {
