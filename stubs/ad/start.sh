@@ -12,7 +12,6 @@ if [ -f "$DIR/samba.pid" ] && kill -0 "$(cat "$DIR/samba.pid")" 2>/dev/null; the
     echo "Samba AD stand-in already running"
     exit 0
 fi
-pkill -x samba 2>/dev/null || true
 rm -rf "$DIR"
 mkdir -p "$DIR"
 samba-tool domain provision --realm=EXAMPLE.LOCAL --domain=EXAMPLE --server-role=dc \
