@@ -1,6 +1,7 @@
 using System;
 using System.DirectoryServices.Protocols;
 using System.Drawing;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
@@ -180,8 +181,8 @@ namespace PIVPN.WindowsManager.Forms
             var id = new LdapDirectoryIdentifier(ldap.host, ldap.port, false, false);
             var cred = new NetworkCredential(ldap.bindDn, ldap.bindPassword);
 
-            // With Negotiate, the bind DN setting is passed as the user name of the credential.
-            using (var conn = new LdapConnection(id, cred, AuthType.Negotiate))
+            // A simple bind takes the bind DN setting as it is: a DN, a UPN or DOMAIN\user.
+            using (var conn = new LdapConnection(id, cred, AuthType.Basic))
             {
                 conn.SessionOptions.ProtocolVersion = 3;
                 conn.SessionOptions.SecureSocketLayer = ldap.useSsl;
@@ -194,25 +195,35 @@ namespace PIVPN.WindowsManager.Forms
                 // comes back empty.
                 var attrs = new[] { "distinguishedName", "sAMAccountName", "displayName" };
                 var req = new SearchRequest(ldap.baseDn, filter, SearchScope.Subtree, attrs);
-                var resp = (SearchResponse)conn.SendRequest(req);
+                // Paged, because the directory cuts an unpaged search off at its page limit. Not
+                // critical, so a server without paging still answers in one response.
+                var page = new PageResultRequestControl(500) { IsCritical = false };
+                req.Controls.Add(page);
 
-                foreach (SearchResultEntry entry in resp.Entries)
+                do
                 {
-                    string dn = GetAttr(entry, "distinguishedName");
-                    string sam = GetAttr(entry, "sAMAccountName");
-                    string name = GetAttr(entry, "displayName");
-                    // Entries without a displayName show their sAMAccountName, so the Name column
-                    // is not blank.
-                    if (string.IsNullOrWhiteSpace(name))
-                        name = sam;
+                    var resp = (SearchResponse)conn.SendRequest(req);
 
-                    results.Add(new AdResultItem
+                    foreach (SearchResultEntry entry in resp.Entries)
                     {
-                        DistinguishedName = dn,
-                        SamAccountName = sam,
-                        DisplayName = name
-                    });
-                }
+                        string dn = GetAttr(entry, "distinguishedName");
+                        string sam = GetAttr(entry, "sAMAccountName");
+                        string name = GetAttr(entry, "displayName");
+                        // Entries without a displayName show their sAMAccountName, so the Name column
+                        // is not blank.
+                        if (string.IsNullOrWhiteSpace(name))
+                            name = sam;
+
+                        results.Add(new AdResultItem
+                        {
+                            DistinguishedName = dn,
+                            SamAccountName = sam,
+                            DisplayName = name
+                        });
+                    }
+
+                    page.Cookie = resp.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
+                } while (page.Cookie != null && page.Cookie.Length > 0);
             }
 
             return results;

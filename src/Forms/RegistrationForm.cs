@@ -219,7 +219,8 @@ namespace PIVPN.WindowsManager.Forms
 
                 // This runs only when the user's filter returned nothing. It falls back in order
                 // to all users, then all groups, then any object. The first non-empty result opens
-                // the picker and ends the test.
+                // the picker and ends the test; a pick from it puts that filter in the box, so the
+                // query the principal came from is the one saved.
                 const string allUsersFilter = "(&(objectCategory=person)(objectClass=user))";
                 var diag2 = ldap.TestAndQuery(url, bindUser, pwd, baseDn, allUsersFilter);
                 if (diag2.Item1.Count + diag2.Item2.Count > 0)
@@ -229,6 +230,7 @@ namespace PIVPN.WindowsManager.Forms
                         if (dlg.ShowDialog(this) == DialogResult.OK)
                         {
                             _chosen = dlg.Selected;
+                            txtFilter.Text = allUsersFilter;
                             MessageBox.Show("Selected: " + _chosen.Type + " - " + _chosen.DisplayName);
                         }
                     }
@@ -244,6 +246,7 @@ namespace PIVPN.WindowsManager.Forms
                         if (dlg.ShowDialog(this) == DialogResult.OK)
                         {
                             _chosen = dlg.Selected;
+                            txtFilter.Text = allGroupsFilter;
                             MessageBox.Show("Selected: " + _chosen.Type + " - " + _chosen.DisplayName);
                         }
                     }
@@ -420,9 +423,13 @@ namespace PIVPN.WindowsManager.Forms
                         var result = dlg.ShowDialog(this);
 
                         // A cancelled dialog or a blank password aborts the save with an error.
-                        // The package has already been imported by this point.
+                        // The package has already been imported by this point, so its profile is
+                        // removed again and a retry starts clean.
                         if (result != DialogResult.OK || string.IsNullOrWhiteSpace(dlg.Password))
+                        {
+                            Directory.Delete(Paths.CurrentProfileRoot(importedProfileId), true);
                             throw new Exception("Local password setup cancelled by user.");
+                        }
 
                         var credsPath = Path.Combine(Paths.CurrentProfileRoot(importedProfileId), "local.creds");
                         var fileContent = Dpapi.Protect(uname + ":" + dlg.Password);

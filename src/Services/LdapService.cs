@@ -204,7 +204,8 @@ namespace PIVPN.WindowsManager.Services
                         {
                             // objectClass is multi-valued, and an AD user carries person,
                             // organizationalPerson and user together, so every value is scanned.
-                            foreach (var val in entry.Attributes["objectClass"])
+                            // Enumerating an attribute yields raw bytes; GetValues gives the text.
+                            foreach (var val in entry.Attributes["objectClass"].GetValues(typeof(string)))
                             {
                                 var str = val.ToString().ToLowerInvariant().Trim();
                                 // Comparison is exact after lowercasing and trimming; a value that
@@ -243,14 +244,14 @@ namespace PIVPN.WindowsManager.Services
                             var memberOf = new List<string>();
                             if (entry.Attributes.Contains("memberOf"))
                             {
-                                foreach (var mo in entry.Attributes["memberOf"])
+                                foreach (var mo in entry.Attributes["memberOf"].GetValues(typeof(string)))
                                     if (mo != null) memberOf.Add(mo.ToString());
                             }
 
                             var members = new List<string>();
                             if (entry.Attributes.Contains("member"))
                             {
-                                foreach (var mm in entry.Attributes["member"])
+                                foreach (var mm in entry.Attributes["member"].GetValues(typeof(string)))
                                     if (mm != null) members.Add(mm.ToString());
                             }
 

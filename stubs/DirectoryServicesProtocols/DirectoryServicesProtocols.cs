@@ -2,11 +2,13 @@
 // the project is not built on Windows: Mono's copy of that assembly throws NotImplementedException
 // in every member. It holds only the members that LdapService and AdObjectPickerForm call and hands
 // the work on to Mono's own LDAP client, Novell.Directory.Ldap.
-// Kerberos and NTLM can't be had here: AuthType.Negotiate binds simply with the same credential.
+// Kerberos and NTLM can't be had here: AuthType.Negotiate binds simply with the same credential,
+// and, as Windows does, takes it only with an account name (user, user@domain, DOMAIN\user), not a DN.
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using Novell.Directory.Ldap.Asn1;
 using Nov = Novell.Directory.Ldap;
 
@@ -174,7 +176,7 @@ namespace System.DirectoryServices.Protocols
         {
             DistinguishedName = entry.DN;
             foreach (Nov.LdapAttribute a in entry.getAttributeSet())
-                Attributes.Add(a.Name, new DirectoryAttribute(a.StringValueArray));
+                Attributes.Add(a.Name, new DirectoryAttribute(a.ByteValueArray.Select(v => Array.ConvertAll(v, b => (byte)b)).ToArray()));
         }
 
         public string DistinguishedName { get; }
@@ -189,9 +191,24 @@ namespace System.DirectoryServices.Protocols
         public bool Contains(string attributeName) => ContainsKey(attributeName);
     }
 
+    /// <summary>
+    /// As in the framework, a search result keeps each value as the bytes the server sent:
+    /// enumerating yields byte[], while the indexer and GetValues(typeof(string)) give strings.
+    /// </summary>
     public class DirectoryAttribute : ReadOnlyCollection<object>
     {
-        public DirectoryAttribute(string[] values) : base(values.Cast<object>().ToList()) { }
+        public DirectoryAttribute(byte[][] values) : base(values.Cast<object>().ToList()) { }
+
+        public new object this[int index] => Encoding.UTF8.GetString((byte[])base[index]);
+
+        public object[] GetValues(Type valuesType)
+        {
+            if (valuesType == typeof(byte[]))
+                return this.ToArray();
+            if (valuesType != typeof(string))
+                throw new ArgumentException("Only string and byte[] values are supported.", nameof(valuesType));
+            return this.Select(v => Encoding.UTF8.GetString((byte[])v)).ToArray();
+        }
     }
 
     public class LdapConnection : IDisposable
@@ -220,6 +237,8 @@ namespace System.DirectoryServices.Protocols
             var user = newCredential?.UserName;
             if (!string.IsNullOrEmpty(newCredential?.Domain))
                 user = newCredential.Domain + "\\" + user;
+            if (AuthType == AuthType.Negotiate && (user ?? string.Empty).Contains("="))
+                throw new LdapException(Nov.LdapException.INVALID_CREDENTIALS, "The supplied credential is invalid.", null, null);
             try
             {
                 if (_conn == null)

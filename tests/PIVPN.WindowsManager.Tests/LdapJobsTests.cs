@@ -37,9 +37,10 @@ namespace PIVPN.WindowsManager.Tests
             return profile.ProfileId;
         }
 
-        [Fact]
-        public void RegisterAdAdmin_TestQueryPicksAGroupAndSaveWritesProfileAndLdap()
+        /// <summary>Runs "Test AD Query" with the filter, picks the principal and saves; returns how many were listed.</summary>
+        private static int RegisterAd(string filter, string pick)
         {
+            int listed = 0;
             using (var reg = new RegistrationForm())
             {
                 TestEnv.Field<RadioButton>(reg, "rbAd").Checked = true;
@@ -47,19 +48,25 @@ namespace PIVPN.WindowsManager.Tests
                 TestEnv.Field<TextBox>(reg, "txtBaseDn").Text = BaseDn;
                 TestEnv.Field<TextBox>(reg, "txtBind").Text = "Administrator";
                 TestEnv.Field<TextBox>(reg, "txtBindPwd").Text = AdminPassword;
-                int listed = 0;
+                TestEnv.Field<TextBox>(reg, "txtFilter").Text = filter;
                 TestEnv.WhenShown<SelectAdPrincipalForm>(dlg =>
                 {
                     var list = dlg.Controls.OfType<ListView>().Single();
                     listed = list.Items.Count;
-                    list.Items.Cast<ListViewItem>().Single(i => ((AdPrincipalInfo)i.Tag).SamAccountName == "VPNUsers").Selected = true;
+                    list.Items.Cast<ListViewItem>().Single(i => ((AdPrincipalInfo)i.Tag).SamAccountName == pick).Selected = true;
                     TestEnv.DismissMessageBox();
                     dlg.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
                 });
                 TestEnv.Call(reg, "btnTest_Click", null, EventArgs.Empty);
-                Assert.True(listed > 500);
                 TestEnv.Call(reg, "SaveAdminProfile");
             }
+            return listed;
+        }
+
+        [Fact]
+        public void RegisterAdAdmin_TestQueryPicksAGroupAndSaveWritesProfileAndLdap()
+        {
+            Assert.True(RegisterAd("", "VPNUsers") > 500);
 
             Assert.True(new ProfileManager().TryGetAnyProfile(out var id));
             var profile = new ProfileManager().LoadProfile(id);
@@ -70,6 +77,15 @@ namespace PIVPN.WindowsManager.Tests
             var ldap = new ProfileManager().LoadLdap(id);
             Assert.Equal("Administrator@example.local", ldap.BindDn);
             Assert.Equal(AdminPassword, ldap.BindPassword);
+        }
+
+        [Fact]
+        public void RegisterAdAdmin_FilterThatFindsNothingSavesTheFallBackQueryThePrincipalCameFrom()
+        {
+            RegisterAd("(sAMAccountName=nobody)", "alice");
+            Assert.True(new ProfileManager().TryGetAnyProfile(out var id));
+            Assert.Equal("User:" + AliceDn, new ProfileManager().LoadProfile(id).OwnerUserOrGroup);
+            Assert.Equal("(&(objectCategory=person)(objectClass=user))", new ProfileManager().LoadLdap(id).Filter);
         }
 
         [Fact]
@@ -121,6 +137,10 @@ namespace PIVPN.WindowsManager.Tests
             var group = result.Item2.Single(g => g.SamAccountName == "VPNUsers");
             Assert.Equal(AdObjectType.Group, group.Type);
             Assert.Contains(alice.Dn, group.Members);
+
+            // A computer account is a user by its objectClass, though its objectCategory is Computer.
+            var computers = new LdapService().TestAndQuery(Url, "Administrator@example.local", AdminPassword, BaseDn, "(objectClass=computer)");
+            Assert.NotEmpty(computers.Item1);
         }
 
         [Fact]
@@ -137,7 +157,13 @@ namespace PIVPN.WindowsManager.Tests
                 grid.CurrentCell = grid.Rows[0].Cells[0];
                 TestEnv.Call(users, "CommitSelectionAndClose");
                 Assert.Equal(AliceDn, users.SelectedDn);
+
+                // An empty box lists every user, more than one page of them.
+                TestEnv.Field<TextBox>(users, "txtSearch").Text = "";
+                TestEnv.Call(users, "SearchAdObjects");
+                Assert.True(grid.Rows.Count > 520);
             }
+            ldap.BindDn = "CN=Administrator,CN=Users,DC=example,DC=local";
             using (var groups = new AdObjectPickerForm(ldap, AdObjectType.Group))
             {
                 TestEnv.Field<TextBox>(groups, "txtSearch").Text = "VPN";

@@ -141,6 +141,12 @@ namespace PIVPN.WindowsManager.Tests
                 TestEnv.Field<RadioButton>(reg, "rbUser").Checked = true;
                 TestEnv.Field<TextBox>(reg, "txtImportFile").Text = file;
                 TestEnv.Field<TextBox>(reg, "txtImportPwd").Text = "pkgpw";
+
+                // Cancelling the password leaves no profile behind, so the import can be retried.
+                TestEnv.WhenShown<LocalUserPasswordForm>(f => f.CancelButton.PerformClick());
+                Assert.Throws<Exception>(() => TestEnv.Call(reg, "SaveUserProfileFromImport"));
+                Assert.False(new ProfileManager().TryGetAnyProfile(out var _));
+
                 TestEnv.WhenShown<LocalUserPasswordForm>(f =>
                 {
                     f.Controls.OfType<TextBox>().Single().Text = "carolpw";
