@@ -67,6 +67,9 @@ namespace PIVPN.WindowsManager.Services
                         // Both streams are polled on one thread; a Drain call blocks until its
                         // stream reports end or data, which can hold back output from the other
                         // stream.
+                        // A cancel signals the remote command, which closes its streams and so
+                        // frees a Drain that waits on them.
+                        using (ct.Register(() => cmd.CancelAsync()))
                         using (var outStream = cmd.OutputStream)
                         using (var errStream = cmd.ExtendedOutputStream)
                         using (var sr = new StreamReader(outStream, Encoding.UTF8))
@@ -74,8 +77,8 @@ namespace PIVPN.WindowsManager.Services
                         {
                             while (!async.IsCompleted)
                             {
-                                // Cancelling stops reading but does not signal the remote command,
-                                // which keeps running until the connection is disposed.
+                                // Cancelling stops reading; the registration above has signalled the
+                                // remote command.
                                 if (ct.IsCancellationRequested)
                                     ct.ThrowIfCancellationRequested();
 

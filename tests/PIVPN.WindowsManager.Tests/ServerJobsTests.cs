@@ -92,6 +92,13 @@ namespace PIVPN.WindowsManager.Tests
             var log = new Lines();
             SshService.RunCommandStreamAsync(Ssh(), "printf 'one\\ntwo\\n\\nthree\\n'; echo oops >&2", log, CancellationToken.None).GetAwaiter().GetResult();
             Assert.Equal(new[] { "one", "two", "three", "oops" }, log.All);
+
+            // A cancel ends a command that prints nothing, without waiting for it to finish.
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
+                Assert.ThrowsAny<OperationCanceledException>(() =>
+                    SshService.RunCommandStreamAsync(Ssh(), "sleep 30", log, cts.Token).GetAwaiter().GetResult());
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15));
         }
 
         [Fact]
