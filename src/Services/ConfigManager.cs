@@ -52,9 +52,19 @@ namespace PIVPN.WindowsManager.Services
                     return Tuple.Create(new SshSettings(), new ServerSettings());
 
                 byte[] raw = File.ReadAllBytes(_filePath);
-                string json = Decrypt(raw);
+                Root root;
+                try
+                {
+                    root = JsonConvert.DeserializeObject<Root>(Decrypt(raw, UserKey()));
+                }
+                catch
+                {
+                    // A file written before the per-user key is read with the derived key; the
+                    // next Save writes it with the per-user key.
+                    root = JsonConvert.DeserializeObject<Root>(Decrypt(raw, DeriveKey()));
+                }
 
-                var root = JsonConvert.DeserializeObject<Root>(json) ?? new Root();
+                root = root ?? new Root();
                 if (root.Ssh == null) root.Ssh = new SshSettings();
                 if (root.Server == null) root.Server = new ServerSettings();
 
@@ -92,7 +102,7 @@ namespace PIVPN.WindowsManager.Services
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = DeriveKey();
+                aes.Key = UserKey();
                 aes.GenerateIV();
                 using (var ms = new MemoryStream())
                 {
@@ -107,11 +117,11 @@ namespace PIVPN.WindowsManager.Services
             }
         }
 
-        private static string Decrypt(byte[] data)
+        private static string Decrypt(byte[] data, byte[] key)
         {
             using (Aes aes = Aes.Create())
             {
-                aes.Key = DeriveKey();
+                aes.Key = key;
 
                 int ivLen = aes.BlockSize / 8;
                 if (data.Length < ivLen) throw new CryptographicException("Invalid data");
@@ -128,6 +138,26 @@ namespace PIVPN.WindowsManager.Services
         }
         private static byte[] DeriveKey() => _derivedKey.Value;
 
+        /// <summary>
+        /// The settings key: 32 random bytes made on first use and kept in settings.key beside the
+        /// settings, protected with DPAPI for the current user.
+        /// </summary>
+        private static byte[] UserKey()
+        {
+            var keyPath = Path.Combine(Paths.AppRoot, "settings.key");
+            var stored = File.Exists(keyPath) ? Dpapi.Unprotect(File.ReadAllText(keyPath)) : string.Empty;
+            if (stored.Length > 0)
+                return Convert.FromBase64String(stored);
+
+            var key = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(key);
+            File.WriteAllText(keyPath, Dpapi.Protect(Convert.ToBase64String(key)));
+            return key;
+        }
+
+        // Key of the files written before settings.key: it comes from public values alone (the
+        // account's SID and a fixed salt), so it is only used to read those files.
         private static byte[] ComputeDerivedKey()
         {
             string sid = null;
