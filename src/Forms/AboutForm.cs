@@ -146,6 +146,9 @@ namespace PIVPN.WindowsManager.Forms
             {
                 components.Dispose();
             }
+            // Image.FromFile keeps the logo file open until the image is disposed.
+            if (disposing)
+                picLogo.Image?.Dispose();
             base.Dispose(disposing);
         }
 
