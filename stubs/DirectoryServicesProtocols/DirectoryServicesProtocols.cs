@@ -203,10 +203,8 @@ namespace System.DirectoryServices.Protocols
 
         public object[] GetValues(Type valuesType)
         {
-            if (valuesType == typeof(byte[]))
-                return this.ToArray();
             if (valuesType != typeof(string))
-                throw new ArgumentException("Only string and byte[] values are supported.", nameof(valuesType));
+                throw new NotSupportedException("Only string values are read here.");
             return this.Select(v => Encoding.UTF8.GetString((byte[])v)).ToArray();
         }
     }
