@@ -19,7 +19,7 @@ namespace PIVPN.WindowsManager.Services
         {
             // Cancellation only applies before the task starts; once running, connect and uname
             // are not interrupted.
-            return Task.Run(new Func<Tuple<bool, string>>(() =>
+            return Task.Run(() =>
             {
                 try
                 {
@@ -43,7 +43,7 @@ namespace PIVPN.WindowsManager.Services
                 {
                     return new Tuple<bool,string>(false, "SSH error: " + ex.Message);
                 }
-            }), ct);
+            }, ct);
         }
 
         // --- RunCommandStreamAsync: emits log lines as they arrive ---
@@ -52,7 +52,7 @@ namespace PIVPN.WindowsManager.Services
         {
             // Runs on a pool thread; exceptions, including cancellation, surface through the
             // returned task.
-            return Task.Run(new Action(() =>
+            return Task.Run(() =>
             {
                 using (var client = CreateSshClient(ssh))
                 {
@@ -101,7 +101,7 @@ namespace PIVPN.WindowsManager.Services
 
                     client.Disconnect();
                 }
-            }), ct);
+            }, ct);
         }
 
         private static void Drain(StreamReader reader, IProgress<string> log)
@@ -119,7 +119,7 @@ namespace PIVPN.WindowsManager.Services
         public static Task UploadFileAsync(SshSettings ssh, string localPath,
                                            string remotePath, CancellationToken ct)
         {
-            return Task.Run(new Action(() =>
+            return Task.Run(() =>
             {
                 if (!File.Exists(localPath))
                     throw new FileNotFoundException("Local file not found.", localPath);
@@ -134,9 +134,6 @@ namespace PIVPN.WindowsManager.Services
                 remoteDir = remoteDir.Replace('\\', '/');
 
                 var remoteFile = Path.GetFileName(remotePath);
-
-                // We need the auth object for ScpClient as well
-                AuthenticationMethod auth;
 
                 using (var client = CreateSshClient(ssh))
                 {
@@ -153,7 +150,7 @@ namespace PIVPN.WindowsManager.Services
                 }
 
                 // Create SCP with the same credentials/type
-                auth = BuildAuth(ssh);
+                var auth = BuildAuth(ssh);
                 using (var scp = new ScpClient(new ConnectionInfo(
                            ssh.Host, ssh.Port, ssh.Username, auth)))
                 {
@@ -167,7 +164,7 @@ namespace PIVPN.WindowsManager.Services
                         scp.Upload(fs, remoteDir + "/" + remoteFile);
                     scp.Disconnect();
                 }
-            }), ct);
+            }, ct);
         }
 
         // --- Helper: quotes a value as a single shell argument ---
@@ -198,7 +195,7 @@ namespace PIVPN.WindowsManager.Services
         // --- Test with logs ---
         public static Task TestWithLogsAsync(SshSettings ssh, IProgress<string> log, CancellationToken ct)
         {
-            return Task.Run(new Action(() =>
+            return Task.Run(() =>
             {
                 log.Report("== SSH connection test ==");
                 log.Report($"Host: {ssh.Host}:{ssh.Port} | User: {ssh.Username}");
@@ -240,7 +237,7 @@ namespace PIVPN.WindowsManager.Services
                     log.Report("Disconnecting...");
                     log.Report("✔ Test completed without errors.");
                 }
-            }), ct);
+            }, ct);
         }
 
         // --- Common builder: creates an SshClient ---

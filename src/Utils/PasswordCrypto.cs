@@ -80,7 +80,7 @@ namespace PIVPN.WindowsManager.Utils
                 ReadExactly(ms, salt);
                 ReadExactly(ms, iv);
 
-                int cipherLen = (int)(all.Length - 1 - SaltSize - IvSize);
+                int cipherLen = all.Length - 1 - SaltSize - IvSize;
                 var cipherBytes = new byte[cipherLen];
                 ReadExactly(ms, cipherBytes);
 
