@@ -53,7 +53,7 @@ namespace PIVPN.WindowsManager
                 await Task.Delay(700, ct);
 
                 // Check profilo reale
-                bool hasProfile = pm.TryGetAnyProfile(out var _pid);
+                bool hasProfile = pm.TryGetAnyProfile(out var profileId);
 
                 progress.Report(autoMessages[1]);
                 currentStep++;
@@ -99,7 +99,7 @@ namespace PIVPN.WindowsManager
                 {
                     Success = true,
                     ProfileExists = true,
-                    ProfileId = _pid
+                    ProfileId = profileId
                 };
             }, ct)).GetAwaiter().GetResult();
 

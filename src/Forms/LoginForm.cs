@@ -94,14 +94,14 @@ namespace PIVPN.WindowsManager.Forms
             bool allowed = false;
             if (owner.StartsWith(userPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                var x = owner.Substring(userPrefix.Length);
+                var principal = owner.Substring(userPrefix.Length);
                 allowed = new[] { me.Dn, me.SamAccountName, me.DisplayName }
-                    .Any(v => string.Equals(v, x, StringComparison.OrdinalIgnoreCase));
+                    .Any(v => string.Equals(v, principal, StringComparison.OrdinalIgnoreCase));
             }
             else if (owner.StartsWith(groupPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                var x = owner.Substring(groupPrefix.Length);
-                allowed = me.MemberOf.Any(g => string.Equals(g, x, StringComparison.OrdinalIgnoreCase));
+                var principal = owner.Substring(groupPrefix.Length);
+                allowed = me.MemberOf.Any(g => string.Equals(g, principal, StringComparison.OrdinalIgnoreCase));
             }
 
             if (!allowed)

@@ -67,19 +67,19 @@ namespace PIVPN.WindowsManager.Services
             if (!File.Exists(path))
                 throw new FileNotFoundException("LDAP configuration not found: " + path);
 
-            var json = JsonUtil.LoadFromFile<LdapConfig>(path);
+            var cfg = JsonUtil.LoadFromFile<LdapConfig>(path);
             // A file that deserializes to null yields the constructor defaults, not null.
-            if (json == null)
+            if (cfg == null)
                 return new LdapConfig();
 
             // Decrypt BindPwdEnc → BindPassword if BindPassword is empty
-            if (string.IsNullOrEmpty(json.BindPassword) && !string.IsNullOrEmpty(json.BindPwdEnc))
+            if (string.IsNullOrEmpty(cfg.BindPassword) && !string.IsNullOrEmpty(cfg.BindPwdEnc))
             {
                 try
                 {
                     // A password already present in the file takes precedence over the encrypted
                     // copy.
-                    json.BindPassword = Dpapi.Unprotect(json.BindPwdEnc);
+                    cfg.BindPassword = Dpapi.Unprotect(cfg.BindPwdEnc);
                 }
                 catch
                 {
@@ -88,12 +88,12 @@ namespace PIVPN.WindowsManager.Services
             }
 
             // Alias support: if Filter is empty but TestFilter exists → use TestFilter
-            if (string.IsNullOrEmpty(json.Filter) && !string.IsNullOrEmpty(json.TestFilter))
-                json.Filter = json.TestFilter;
+            if (string.IsNullOrEmpty(cfg.Filter) && !string.IsNullOrEmpty(cfg.TestFilter))
+                cfg.Filter = cfg.TestFilter;
 
             // Filter is copied from TestFilter only when Filter is empty, so a saved Filter always
             // wins.
-            return json;
+            return cfg;
         }
 
         /// <summary>

@@ -31,11 +31,11 @@ namespace PIVPN.WindowsManager.Services
 
                         using (var cmd = client.CreateCommand("uname -a"))
                         {
-                            var outp = cmd.Execute();
+                            var output = cmd.Execute();
                             client.Disconnect();
                             // Any connection or command failure is returned as false with its
                             // message rather than thrown.
-                            return new Tuple<bool,string>(true, ("OK: " + outp).Trim());
+                            return new Tuple<bool,string>(true, ("OK: " + output).Trim());
                         }
                     }
                 }
@@ -62,7 +62,7 @@ namespace PIVPN.WindowsManager.Services
                     {
                         // BeginExecute does not guarantee internal buffering of the entire output;
                         // we'll read the streams as we go for the log.
-                        var async = cmd.BeginExecute();
+                        var asyncResult = cmd.BeginExecute();
 
                         // Both streams are polled on one thread; a Drain call blocks until its
                         // stream reports end or data, which can hold back output from the other
@@ -75,7 +75,7 @@ namespace PIVPN.WindowsManager.Services
                         using (var sr = new StreamReader(outStream, Encoding.UTF8))
                         using (var se = new StreamReader(errStream, Encoding.UTF8))
                         {
-                            while (!async.IsCompleted)
+                            while (!asyncResult.IsCompleted)
                             {
                                 // Cancelling stops reading; the registration above has signalled the
                                 // remote command.
@@ -95,7 +95,7 @@ namespace PIVPN.WindowsManager.Services
                             Drain(se, log);
 
                             // Completes the asynchronous command execution
-                            cmd.EndExecute(async);
+                            cmd.EndExecute(asyncResult);
                         }
                     }
 
@@ -213,15 +213,15 @@ namespace PIVPN.WindowsManager.Services
                     using (var cmd = client.CreateCommand("uname -a"))
                     {
                         log.Report("Running: uname -a");
-                        var outp = cmd.Execute();
-                        log.Report(outp.Trim());
+                        var output = cmd.Execute();
+                        log.Report(output.Trim());
                     }
 
                     using (var cmd = client.CreateCommand("whoami"))
                     {
                         log.Report("Running: whoami");
-                        var outp2 = cmd.Execute();
-                        log.Report($"Remote user: {outp2.Trim()}");
+                        var output = cmd.Execute();
+                        log.Report($"Remote user: {output.Trim()}");
                     }
 
                     // "|| true" keeps a failing uptime from breaking the test, though the output
@@ -229,8 +229,8 @@ namespace PIVPN.WindowsManager.Services
                     using (var cmd = client.CreateCommand("date && uptime || true"))
                     {
                         log.Report("Running: date && uptime");
-                        var outp3 = cmd.Execute();
-                        if (!string.IsNullOrEmpty(outp3)) log.Report(outp3.Trim());
+                        var output = cmd.Execute();
+                        if (!string.IsNullOrEmpty(output)) log.Report(output.Trim());
                     }
 
                     client.Disconnect();
