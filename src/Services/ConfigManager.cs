@@ -170,12 +170,12 @@ namespace PIVPN.WindowsManager.Services
             if (string.IsNullOrEmpty(sid))
                 sid = "NO-SID"; // fallback deterministico
 
-            // 3) "IKM" = SHA256("PIVPN-WM|" + SID)  → 32 byte
+            // "IKM" = SHA256("PIVPN-WM|" + SID)  → 32 byte
             byte[] ikm;
             using (var sha = SHA256.Create())
                 ikm = sha.ComputeHash(Encoding.UTF8.GetBytes("PIVPN-WM|" + sid));
 
-            // 4) PBKDF2 100k con Salt statico → 32 byte (AES-256)
+            // PBKDF2 100k con Salt statico → 32 byte (AES-256)
             try
             {
                 using (var pbkdf2 = new Rfc2898DeriveBytes(ikm, Salt, 100_000))

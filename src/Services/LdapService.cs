@@ -15,7 +15,7 @@ namespace PIVPN.WindowsManager.Services
     /// </summary>
     public sealed class LdapService
     {
-        // 1) Normalize LDAP URL (missing scheme, etc.)
+        // Normalize LDAP URL (missing scheme, etc.)
         private Uri NormalizeLdapUri(string url)
         {
             // Rejects null, empty and whitespace-only input before any parsing, so callers get an
